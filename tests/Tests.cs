@@ -140,13 +140,14 @@ namespace ZalneVia.Tests
             using (var f = new SettingsForm())
             {
                 f.Show();
-                Find(f, "").Text = Path.Combine(blocker, "sub");
+                var folderBox = f.Controls.OfType<TextBox>().Single();
+                folderBox.Text = Path.Combine(blocker, "sub");
                 ClosingDialogs(() => ((Button)Find(f, "Сохранить")).PerformClick());
                 Assert.True(f.Visible);
                 Assert.False(File.Exists(Path.Combine(AppConfig.Dir, "config.json")));
 
                 string folder = Path.Combine(_tmp, "new", "packs");
-                Find(f, blocker + "/sub").Text = folder;
+                folderBox.Text = folder;
                 ((RadioButton)Find(f, "Светлая")).Checked = true;
                 ((Button)Find(f, "Сохранить")).PerformClick();
                 Assert.Equal(DialogResult.OK, f.DialogResult);
