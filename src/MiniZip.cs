@@ -73,7 +73,7 @@ namespace ZalneVia
                 if ((flags & 1) != 0 || name.EndsWith("/", StringComparison.Ordinal)) continue; // шифр. / каталог
                 // Encrypted entries and directories are skipped by the line above.
                 if (!SafeName(name)) continue; // опасное имя запись пропускает, пакет остальное берёт
-                if (localOff < 0 || localOff + 30 > zip.Length) continue;
+                if (localOff < 0 || localOff + 30L > zip.Length) continue;
                 if (BitConverter.ToUInt32(zip, localOff) != 0x04034b50) continue;
                 int lnameLen = BitConverter.ToUInt16(zip, localOff + 26);
                 int lextraLen = BitConverter.ToUInt16(zip, localOff + 28);

@@ -101,7 +101,7 @@ namespace ZalneVia
                 // The sum is in long because the two lengths can overflow int. Example: MetaLen
                 // 200 and DataLen 10000 give a body of 10217, with the tag at 10217–10248, so the
                 // file needs at least 10249 bytes.
-                long bodyLen = HeadLen + L.MetaLen + L.DataLen;
+                long bodyLen = (long)HeadLen + L.MetaLen + L.DataLen;
                 if (bodyLen > int.MaxValue || bodyLen + 32 > fs.Length)
                     throw new InvalidOperationException(Loc.Tr("Повреждён пакет"));
                 file = new byte[bodyLen];
