@@ -93,8 +93,8 @@ namespace ZalneVia
             _scale.BackColor = p.InputBack; _scale.ForeColor = p.InputFore;
             foreach (int pc in _pcts) _scale.Items.Add(pc + " %");
             _scale.SetBounds(24, 398, 150, 28);
-            int ofs = (int)Math.Round(AppConfig.CardScale * 100);
-            int si = Array.IndexOf(_pcts, ofs);
+            int pct = (int)Math.Round(AppConfig.CardScale * 100);
+            int si = Array.IndexOf(_pcts, pct);
             _scale.SelectedIndex = si >= 0 ? si : 0;
             Controls.Add(_scale);
             Label(Loc.Tr("на больших мониторах карточку удобнее увеличить (текст и шрифты масштабируются)"),
